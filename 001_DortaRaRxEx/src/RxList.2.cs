@@ -145,8 +145,6 @@ namespace DortaRa.RxEx
             CollectionChanged = null;
         }
 
-        public T Pop()=> list.Pop();
-        
         private Subject<ListChange<T>> _subject = new Subject<ListChange<T>>();
         
         protected override IDisposable SubscribeCore(IObserver<ListChange<T>> o)

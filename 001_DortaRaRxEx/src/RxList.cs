@@ -112,6 +112,8 @@ namespace DortaRa.RxEx
 			CollectionChanged = null;
 		}
 
+        public T Pop()=> list.Pop();
+
 		/// <summary>
 		/// A new subscriber first gets a Reset with a snapshot of the current items, then live
 		/// changes. The snapshot is disposed once OnNext returns, so observers must not keep its
@@ -147,8 +149,8 @@ namespace DortaRa.RxEx
 			using var newItems = ListPool< T >.Shared.Rent( change.NewItems.Count );
 			using var oldItems = ListPool< T >.Shared.Rent( change.OldItems.Count );
 
-			foreach( var it in change.NewItems ) newItems.Add( selectNew?.Invoke( it )! );
-			foreach( var it in change.OldItems ) oldItems.Add( selectOld?.Invoke( it )! );
+			foreach( var it in change.NewItems ) newItems.Add( selectNew != null ? selectNew( it ) : default! );
+			foreach( var it in change.OldItems ) oldItems.Add( selectOld != null ? selectOld( it ) : default! );
 
 			using var dispatching = new ListChange< T >( this, change.Action, newItems, oldItems, change.NewIndex, change.OldIndex );
 			Perform( dispatching );

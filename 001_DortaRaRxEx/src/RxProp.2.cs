@@ -18,7 +18,7 @@ namespace DortaRa.RxEx
     /// Observable value. Each subscriber gets the current value at once, then every change, and
     /// equal assignments are ignored.
     /// </summary>
-    public sealed class RxProp<T> : IObserver<T>, IObservable<T>, IRxProp
+    public sealed class RxProp<T> : IObserver<T>, IObservable<T>
     {
         private static readonly bool s_isRcObject = typeof(T) == typeof(RcObject) || 
                                                     typeof(T).IsSubclassOf(typeof(RcObject));
@@ -56,7 +56,6 @@ namespace DortaRa.RxEx
         
         public RxProp(){}
         public RxProp(PropChangeHandler handler)=> ChangeHandler = handler;
-        public RxProp(T val, PropChangeHandler handler)=> (_value, ChangeHandler) = (val, handler);
         
         public void OnNext(T value)
         {
@@ -94,16 +93,6 @@ namespace DortaRa.RxEx
         }
 
         public void OnCompleted() => stop()?.OnCompleted();
-        
-        public Type ValueType => typeof(T);
-        
-        public object? ValueObject
-        {
-            get => Value;
-            set => Value = (T) value!;
-        }
-        
-        public bool IsValueEqualsDefault => EqualityComparer<T>.Default.Equals(default!, Value);
         
         /// <summary>
         /// Disposal. It detaches the subject, drops the handler and releases the held value. Later

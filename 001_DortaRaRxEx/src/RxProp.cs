@@ -10,7 +10,7 @@ namespace DortaRa.RxEx
     /// Holds one value and sends it to each new subscriber and on every change. After OnCompleted
     /// or OnError, reading or setting Value throws.
     /// </summary>
-    public sealed class RxProp<T> : System.Reactive.ObservableBase<T>, ISubject<T, T>, IComplete
+    public sealed class RxProp<T> : System.Reactive.ObservableBase<T>, ISubject<T, T>, IComplete, IRxProp
     {
         private static readonly EqualityComparer<T> cmp = EqualityComparer<T>.Default;
 
@@ -33,6 +33,7 @@ namespace DortaRa.RxEx
         public RxProp( T initial )                           { _value = initial; }
         public RxProp()                                      { }
         public RxProp( PropChangeHandler onChanging )        { ChangeHandler = onChanging;  }
+        public RxProp(T val, PropChangeHandler handler)=> (_value, ChangeHandler) = (val, handler);
 
 
         public void OnNext( T value )
@@ -68,6 +69,21 @@ namespace DortaRa.RxEx
         }
 
         public void OnCompleted() => stop()?.OnCompleted();
+        
+        public Type ValueType => typeof(T);
+        
+        public object? ValueObject
+        {
+            get => Value;
+            set => Value = (T) value!;
+        }
+        
+        public bool IsValueEqualsDefault => EqualityComparer<T>.Default.Equals(default!, Value);
+
+        /// <summary>
+        /// Sends the current value to the subscribers again, with no handler call.
+        /// </summary>
+        public void ReEmit() => _subject?.OnNext( _value );
 
         /// <summary>
         /// Takes effect once, and later calls return null. Releases a held RcObject value and drops

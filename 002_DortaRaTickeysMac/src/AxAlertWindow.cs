@@ -26,7 +26,7 @@ namespace DortaRa.TickeysMac
 
 			tips.StringValue = Tr.RestartMeToComeIntoEffect;
 
-			Messages.Into("",null).SubscribeOnNext (msg => message.StringValue = msg);
+			Messages.Into("",null).Subscribe (msg => message.StringValue = msg);
 
 
 			var clk = Observable.FromEventPattern(h=> linkToPref.Activated += h, h => linkToPref.Activated -= h);
@@ -36,7 +36,7 @@ namespace DortaRa.TickeysMac
 			clk.Select (_ => src).Switch ().Do (_ => IOHelper.ShowAxPrefPage ()).Subscribe ();
 			// The main window is shown only when the app runs as a regular app with a Dock icon,
 			// and only once permission is granted.
-			src.Where (_ => NSApplication.SharedApplication.ActivationPolicy == NSApplicationActivationPolicy.Regular)
+			src.Where (granted => granted && NSApplication.SharedApplication.ActivationPolicy == NSApplicationActivationPolicy.Regular)
 			   .Subscribe (_ => {
 					if (WindowController == null) {
 						var docStb = NSStoryboard.FromName ("Main", NSBundle.MainBundle);

@@ -16,6 +16,8 @@ using CoreFoundation;
 using DortaRa.CocoaEx;
 using DortaRa.RxEx;
 using DortaRa.I18N;
+using DortaRa.RxEx.JsonNet;
+using ServiceManagement;
 
 namespace DortaRa.TickeysMac
 {
@@ -76,8 +78,9 @@ namespace DortaRa.TickeysMac
 		string prefsPath;
 
 		TickeysModel model;
+		LangDict lang;
 
-		public static JsonSerializer Serializer = new JsonSerializer ();
+		public static JsonSerializer Serializer = new JsonSerializer { Converters = { new RxPropConverter (), new RxListConverter () } };
 
 		IDisposable _observeStatusItemVisible;
 
@@ -95,7 +98,7 @@ namespace DortaRa.TickeysMac
 			enableAutoPitch.State = model.EnableAutoPitch.Value ? NSCellStateValue.On : NSCellStateValue.Off;
 
 			if (activeApp?.Value != null) {
-				includeOrExcludeActiveApp.Title = String.Format (lang [model.WhiteList.Contains (activeApp.Value.BundleIdentifier) ? "excludeApp" : "includeApp"], 
+				itemExclude.Title = String.Format (lang [model.WhiteList.Contains (activeApp.Value.BundleIdentifier) ? "excludeApp" : "includeApp"], 
 					qoute (activeApp.Value.LocalizedName ?? "Unknown App"));
 			}
 		}
@@ -119,6 +122,7 @@ namespace DortaRa.TickeysMac
 			await Task.Factory.StartNew (loadSound);
 
 			loadPrefs ();
+			model.Prefs.Save = savePrefs;
 			loadLang ();
 			InitUI ();
 
@@ -133,13 +137,14 @@ namespace DortaRa.TickeysMac
 			statusItem.AlternateImage = icon;
 			statusItem.Menu = statusMenu;
 
-			_observeStatusItemVisible = model.ShowStatusIcon.subscribe(v => {
+			_observeStatusItemVisible = model.ShowStatusIcon.Subscribe(v => {
 				statusItem.Visible = v;
 			});
 
 			hidTap?.Dispose ();
 			sessionTap?.Dispose ();
-			activeApp?.Dispose();
+			activeApp?.OnCompleted();
+			activeApp = new RxProp<NSRunningApplication> ();
 
 			hidTap = CGEventTap.Create (CGEventTapLocation.HID, CGEventTapOptions.Default, new CGEventType[] { CGEventType.FlagsChanged, CGEventType.KeyDown, CGEventType.KeyUp, });
 			hidTap.Tapped += (o, _e) => {
@@ -276,10 +281,10 @@ namespace DortaRa.TickeysMac
 			// else not excluded; the included list wins over the excluded list. StartWith makes
 			// CombineLatest emit before either list changes.
 			Observable.CombineLatest(
-				model.Enabled.asObservable(),
-				model.WhiteList.CollectionChanges().StartWith(default(ListChange<string>)),
-				model.BlackList.CollectionChanges().StartWith(default(ListChange<string>)),
-				activeApp == null ? Observable.Return((NSRunningApplication)null) : activeApp.asObservable(),
+				model.Enabled.AsObservable(),
+				model.WhiteList.O.StartWith(default(ListChange<string>)),
+				model.BlackList.O.StartWith(default(ListChange<string>)),
+				activeApp == null ? Observable.Return((NSRunningApplication)null) : activeApp.AsObservable(),
 				(enabled, _, __, active) => {
 					if (!enabled) return false;
 
@@ -309,6 +314,21 @@ namespace DortaRa.TickeysMac
 
 		}
 
+
+		static string qoute (string s) => $"“{s}”";
+
+		/// <summary>
+		/// Loads every built-in scheme's sounds, so choosing one plays at once.
+		/// </summary>
+		void loadSound ()
+		{
+			foreach (var name in Scheme.sNames) Scheme.Get (name);
+		}
+
+		void bindActiveApp (NSRunningApplication app)
+		{
+			activeApp.Value = app;
+		}
 
 		void loadLang ()
 		{
@@ -398,7 +418,7 @@ namespace DortaRa.TickeysMac
 		/// </summary>
 		void bindCheckBox(NSButton btn, RxProp<bool> prop)
 		{
-			prop.subscribe (v => btn.State = v ? NSCellStateValue.On : NSCellStateValue.Off);
+			prop.Subscribe (v => btn.State = v ? NSCellStateValue.On : NSCellStateValue.Off);
 			btn.Activated += (o, e) => {
 				prop.Value = btn.State == NSCellStateValue.On ? true : false;
 			};
@@ -422,6 +442,11 @@ namespace DortaRa.TickeysMac
 			pitch.Activated += (o, e) => {
 				this.setPitch (pitch.FloatValue);
 			};
+
+			foreach (var name in Scheme.sNames)
+				schemeList.AddArrangedSubview (new NSButton { Title = Scheme.Get (name).display_name, Action = SEL_SELECT_SCHEME, Target = this });
+
+			model.AutoStart.Skip (1).Subscribe (v => SMLoginItem.SetEnabled (LOGIN_ITEM_ID, v));
 		}
 
 		[Action("selectScheme:")]

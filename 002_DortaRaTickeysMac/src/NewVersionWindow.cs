@@ -14,11 +14,11 @@ namespace DortaRa.TickeysMac
 
 			// The title is looked up with the new version filled in; if no translation exists, a
 			// template that includes both versions is used instead.
-			lbTitle.StringValue = Lang.Pairings[@"įž¨æå¯įØæ ${NEW_VERSION}".Replace ("${NEW_VERSION}", newVersion)]
+			lbTitle.StringValue = LangDict.Shared[@"įž¨æå¯įØæ ${NEW_VERSION}".Replace ("${NEW_VERSION}", newVersion)]
 				?? @"æå½åįæฌ (v${OLD_VERSION}) ęŗäŗ${NEW_VERSION}č¢«åøę".Replace("${OLD_VERSION}",oldVersion).Replace ("${NEW_VERSION}", newVersion);
 
 
-			txtWhatsNew.TextStorage.SetString (new NSAttributedString (Lang.Pairings [whatsNew]));
+			txtWhatsNew.TextStorage.SetString (new NSAttributedString (LangDict.Shared [whatsNew]));
 		}
 
 

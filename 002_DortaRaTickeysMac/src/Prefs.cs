@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Immutable;
 using System.Linq;
+using System.Reactive.Linq;
 using System.Timers;
 using CoreFoundation;
 using Foundation;
@@ -34,7 +35,18 @@ namespace DortaRa.TickeysMac
 
 		public Prefs ()
 		{
+			changed(_enbaled = new RxProp<bool>()); changed(_autoStart = new RxProp<bool>());
+			changed(_gain = new RxProp<float>()); changed(_pitch = new RxProp<float>());
+			changed(_scheme = new RxProp<string>());
+			changed(_handleSimulatedKeys = new RxProp<bool>()); changed(_handleModifierKeys = new RxProp<bool>());
+			changed(_showStatusIcon = new RxProp<bool>()); changed(_enableAutoPitch = new RxProp<bool>());
+			changed(_whiteList = new RxList<string>()); changed(_blackList = new RxList<string>());
 		}
+
+		/// <summary>
+		/// Each change after the current value calls Save.
+		/// </summary>
+		void changed<T>(IObservable<T> setting) => setting.Skip(1).Subscribe(_ => Save?.Invoke());
 
 		public RxProp<bool> Enabled => _enbaled;
 		public RxProp<bool> AutoStart => _autoStart;

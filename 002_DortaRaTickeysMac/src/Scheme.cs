@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Collections.Immutable;
 using System.Dynamic;
 using Newtonsoft.Json;
@@ -24,5 +26,35 @@ namespace DortaRa.TickeysMac
 		public Dictionary<string, int> key_audio_map;
 
 		private Dictionary<int, int> map;
+
+		public string Name { get; set; }
+		public string RootDir { get; set; }
+		public Sound[] Sounds { get; set; }
+
+		static readonly Dictionary<string, Scheme> loaded = new Dictionary<string, Scheme>();
+
+		/// <summary>
+		/// The built-in schemes: the bundle's Resources/&lt;name&gt;.schemes folders.
+		/// </summary>
+		public static IEnumerable<string> sNames => NSBundle.MainBundle.PathsForResources("schemes", "").Select(Path.GetFileName);
+
+		public static Scheme Get(string name)
+			=> new Scheme { Name = name, RootDir = Path.Combine(NSBundle.MainBundle.ResourcePath, name) }.LoadIfNeeded();
+
+		/// <summary>
+		/// Reads the description RootDir/scheme.json and loads its files, once for each name.
+		/// </summary>
+		public Scheme LoadIfNeeded()
+		{
+			lock (loaded)
+			{
+				if (loaded.TryGetValue(Name, out var scheme)) return scheme;
+				scheme = RootDir == null ? this : JsonConvert.DeserializeObject<Scheme>(File.ReadAllText(Path.Combine(RootDir, "scheme.json")));
+				var dir = scheme.RootDir = RootDir;
+				scheme.Name = Name;
+				scheme.Sounds ??= scheme.files.Select(f => Sound.FromFile(Path.Combine(dir, f))).ToArray();
+				return loaded[Name] = scheme;
+			}
+		}
 	}
 }

@@ -8,7 +8,6 @@ using AppKit;
 using Foundation;
 using Newtonsoft.Json.Linq;
 using OpenTK.Audio.OpenAL;
-using OpenTK.Audio.OpenAL.Extensions.Creative.EFX;
 using DortaRa.I18N;
 
 namespace DortaRa.TickeysMac
@@ -18,7 +17,7 @@ namespace DortaRa.TickeysMac
 		private bool _isDisposed;
 		public bool IsDisposed { get => _isDisposed; private set => _isDisposed = value; }
 
-		private static Queue<uint> srcQueue;
+		private static Queue<uint> srcQueue = new Queue<uint>();
 
 		private uint src;
 
@@ -41,6 +40,50 @@ namespace DortaRa.TickeysMac
 		private Sound(uint data)
 		{
 			this.data = data;
+		}
+
+		public string Name { get; set; }
+		public string Path { get; set; }
+
+		/// <summary>
+		/// Pitch of the keys played next, in cents.
+		/// </summary>
+		public static int PitchCent { get; set; }
+
+		static Sound()
+		{
+			unsafe { Alut.alutInit(null, null); }
+		}
+
+		/// <summary>
+		/// Loads a sound file into a buffer, with a source of its own bound to it.
+		/// </summary>
+		public static Sound FromFile(string path)
+		{
+			var sound = new Sound(Alut.alutCreateBufferFromFile(path)) { Path = path, Name = System.IO.Path.GetFileNameWithoutExtension(path) };
+			sound.src = (uint)AL.GenSource();
+			AL.Source(sound.src, ALSourcei.Buffer, (int)sound.data);
+			return sound;
+		}
+
+		/// <summary>
+		/// The selected scheme, whose sounds FromSysKeyCode gives.
+		/// </summary>
+		public static Scheme Scheme { get; set; }
+
+		/// <summary>
+		/// The selected scheme's sound for a key, at the current PitchCent: its own file where
+		/// key_audio_map names the key, else one of the first non_unique_count files.
+		/// </summary>
+		public static Sound FromSysKeyCode(int keyCode)
+		{
+			var sounds = Scheme.Sounds;
+			if (sounds == null || sounds.Length == 0) return null;
+			var s = Scheme.key_audio_map != null && Scheme.key_audio_map.TryGetValue(keyCode.ToString(), out var i)
+				? sounds[i]
+				: sounds[keyCode % Math.Clamp(Scheme.non_unique_count, 1, sounds.Length)];
+			s.Pitch = PitchCent / 1200f;
+			return s;
 		}
 
 		float pitch = 0;
@@ -95,10 +138,10 @@ namespace DortaRa.TickeysMac
 			// instances without sources.
 			foreach (var id in srcQueue)
 			{
-				AL.DeleteSource(id);
+				AL.DeleteSource((int)id);
 			}
 
-			AL.DeleteBuffer(Data);
+			AL.DeleteBuffer((int)Data);
 			IsDisposed = true;
 		}
 	}

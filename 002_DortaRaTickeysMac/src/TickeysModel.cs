@@ -94,7 +94,7 @@ namespace DortaRa.TickeysMac
 			selectedScheme = NSUserDefaults.StandardUserDefaults.ToRxProp<int> ("selectedScheme", () => 0).Select (OnSchemeSelected, i => i);
 			SelectedScheme = selectedScheme.ToProperty ();
 
-			gain.Subscribe (OnGainChanged);
+			Gain.Subscribe (OnGainChanged);
 		}
 
 
@@ -128,9 +128,8 @@ namespace DortaRa.TickeysMac
 
 
 		void OnGainChanged(float value){
-			// Converts the slider value to OpenAL's listener gain, where 1.0 is unit gain: the
-			// default of 15 becomes 0.15.
-			AL.Listener (ALListenerf.Gain, value / 100);
+			// The slider value is OpenAL's listener gain, where 1.0 is unit gain.
+			AL.Listener (ALListenerf.Gain, value);
 		}
 	}
 }

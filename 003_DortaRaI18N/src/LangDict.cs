@@ -9,6 +9,9 @@ using System.Reactive.Threading.Tasks;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using DortaRa.StdEx;
+using System.Globalization;
+using System.IO;
+using Newtonsoft.Json;
 
 namespace DortaRa.I18N
 {
@@ -43,6 +46,8 @@ namespace DortaRa.I18N
 			_subj.OnNext(Unit.Default);
 		}
 
+		public string this[string key] => Get(key);
+
 		public string Get(string key)
 			=> _dict.TryGetValue(key, out var v) ? v : missing(key);
 		public string Get(string key, object arg0)
@@ -69,6 +74,26 @@ namespace DortaRa.I18N
 			=> _subj.Subscribe(observer);
 
 		public static LangDict Shared { get; } = new LangDict();
+
+		public static JsonSerializer Serializer { get; } = new JsonSerializer();
+
+		/// <summary>
+		/// Loads the language files of langs into Shared, the first pair's file winning. A file is
+		/// Resources/&lt;name&gt;.json beside the program; the invariant culture reads the neutral
+		/// language, English.
+		/// </summary>
+		public static LangDict Load(List<Tuple<CultureInfo, CultureInfo>> langs)
+		{
+			var dir = Path.Combine(AppContext.BaseDirectory, "Resources");
+			foreach (var (_, file) in Enumerable.Reverse(langs))
+			{
+				var path = Path.Combine(dir, (file.Name == "" ? "en" : file.Name) + ".json");
+				if (!File.Exists(path)) continue;
+				using var reader = new JsonTextReader(File.OpenText(path));
+				Shared.Reset(langs[0].Item1.Name, Serializer.Deserialize<Dictionary<string, string>>(reader)!);
+			}
+			return Shared;
+		}
 
 
 
@@ -144,6 +169,25 @@ namespace DortaRa.I18N
 			if(missingKeys.Count > 0)
 				Console.Error.WriteLine($"LangDict.Validate: redundant keys:\n  " + string.Join("\n  ", missingKeys.Select(k => $"\"{k}\"")) + "\n");
 
+		}
+	}
+
+	public static class CultureInfoExtensions
+	{
+		/// <summary>
+		/// The culture and its parents that have a language file among names, each paired with the
+		/// culture of that file, most specific first.
+		/// </summary>
+		public static List<Tuple<CultureInfo, CultureInfo>> GetSupportedLangs(this CultureInfo culture, IEnumerable<string> names)
+		{
+			var files = names.ToList();
+			var langs = new List<Tuple<CultureInfo, CultureInfo>>();
+			for (var c = culture; c.Name != ""; c = c.Parent)
+			{
+				var file = files.Find(n => string.Equals(n, c.Name, StringComparison.OrdinalIgnoreCase));
+				if (file != null) langs.Add(Tuple.Create(c, CultureInfo.GetCultureInfo(file)));
+			}
+			return langs;
 		}
 	}
 }
