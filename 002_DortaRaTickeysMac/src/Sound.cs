@@ -60,6 +60,8 @@ namespace DortaRa.TickeysMac
 		/// </summary>
 		public static Sound FromFile(string path)
 		{
+			// ALUT loads nothing while an earlier AL error is pending, so that error is taken off first.
+			AL.GetError();
 			var sound = new Sound(Alut.alutCreateBufferFromFile(path)) { Path = path, Name = System.IO.Path.GetFileNameWithoutExtension(path) };
 			sound.src = (uint)AL.GenSource();
 			AL.Source(sound.src, ALSourcei.Buffer, (int)sound.data);

@@ -191,7 +191,7 @@ namespace AppKit
 					var text = p.GetValue(target) switch
 					{
 						NSButton b => $"\"{b.Title}\" {b.State}",
-						NSSlider s => s.DoubleValue.ToString(System.Globalization.CultureInfo.InvariantCulture),
+						NSSlider s => s.FloatValue.ToString(System.Globalization.CultureInfo.InvariantCulture),
 						NSTextField t => $"\"{t.StringValue}\"",
 						NSTextView v => $"\"{v.TextStorage.Value}\"",
 						NSMenuItem m => $"\"{m.Title}\"",
