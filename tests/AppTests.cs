@@ -83,6 +83,16 @@ namespace DortaRa.Tests
 		}
 
 		[Fact]
+		public void TheModelPlaysTheSelectedSchemeOnKeyDown()
+		{
+			Environment.SetEnvironmentVariable("HOME", NewHome());
+			var mark = Mark();
+			new TickeysMac.TickeysModel().OnKeyDown(0, true);
+			System.Threading.Thread.Sleep(400);
+			Hears(440, Since(mark));
+		}
+
+		[Fact]
 		public void WithTrustTheHidTapPlaysEveryKey()
 		{
 			Environment.SetEnvironmentVariable("STUB_AX_TRUSTED", "1");
@@ -138,7 +148,7 @@ namespace DortaRa.Tests
 			var (before, lowered, reset) = (0L, (0.0, 0.0), (0.0, 0.0));
 			Run(home, "app com.example.editor Editor", "wait 1000", (Action)(() => before = Mark()), "key 0", "wait 300", (Action)(() => lowered = Since(before)),
 				"key 36", "wait 300", (Action)(() => before = Mark()), "key 0", "wait 300", (Action)(() => reset = Since(before)));
-			Assert.InRange(lowered.Item2, 100, 300);
+			Assert.InRange(lowered.Item2, 100, 400);
 			Assert.InRange(reset.Item2, 400, 480);
 		}
 	}

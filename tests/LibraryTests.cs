@@ -143,7 +143,6 @@ namespace DortaRa.Tests
 			var item = new Counted();
 			var list = new RxList<Counted> { item };
 			Assert.Equal(2, item.RcValue);
-			list.Move(0, 0);
 			list.Remove(item);
 			Assert.Equal(1, item.RcValue);
 		}

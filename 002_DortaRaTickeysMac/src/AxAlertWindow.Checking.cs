@@ -15,16 +15,15 @@ namespace DortaRa.TickeysMac
 		static partial class Tr
 		{
 			static readonly string restartMe = "RestartMeToComeIntoEffect";
-			static readonly string axMessage = "AxMessage";
+			public static readonly string AxMessage = "AxMessage";
 
 			public static string RestartMeToComeIntoEffect => LangDict.Shared[restartMe];
-			public static readonly string[] Messages = { axMessage };
 		}
 
 		/// <summary>
 		/// The accessibility message keys; Into gives their text, translated.
 		/// </summary>
-		static string[] Messages => Tr.Messages;
+		static readonly string[] Messages = { Tr.AxMessage };
 
 		/// <summary>
 		/// Each subscription checks the host's accessibility trust once.
