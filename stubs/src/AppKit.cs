@@ -17,7 +17,7 @@ namespace AppKit
 		public virtual void DidFinishLaunching(NSNotification notification) { }
 	}
 
-	public enum NSApplicationActivationPolicy { Regular, Accessory, Prohibited }
+	public enum NSApplicationActivationPolicy { Regular, Accessory }
 
 	public class NSApplication : NSObject
 	{
@@ -104,7 +104,7 @@ namespace AppKit
 			=> File.Exists(Path.Combine(NSBundle.MainBundle.ResourcePath, name + ".png")) ? new NSImage { Name = name } : null;
 	}
 
-	public enum NSStatusItemLength { Variable = -1, Square = -2 }
+	public enum NSStatusItemLength { Variable = -1 }
 
 	public class NSStatusBar : NSObject
 	{
