@@ -42,6 +42,7 @@ namespace DortaRa.Tests
 			var seen = new List<int>();
 			prop.Subscribe(seen.Add);
 			prop.Value = 9;
+			Assert.Equal(1, prop.Value);
 			prop.Value = 3;
 			Assert.Equal(new[] { 1, 3 }, seen);
 		}
@@ -61,6 +62,8 @@ namespace DortaRa.Tests
 			Assert.True(completed);
 			Assert.Equal(1, b.RcValue);
 			Assert.Throws<ObjectDisposedException>(() => prop.Value);
+			new RxProp<Counted>(b).OnCompleted();
+			Assert.Equal(1, b.RcValue);
 		}
 
 		[Fact]

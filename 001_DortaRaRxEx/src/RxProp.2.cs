@@ -52,7 +52,11 @@ namespace DortaRa.RxEx
         public PropChangeHandler? ChangeHandler;
         private T _value = default!;
         private Subject<T>? _subject = new Subject<T>();
-        public RxProp(T val)=> _value = val;
+        public RxProp(T val)
+        {
+            _value = val;
+            if (val is RcObject r) r.Retain();
+        }
         
         public RxProp(){}
         public RxProp(PropChangeHandler handler)=> ChangeHandler = handler;
@@ -66,12 +70,11 @@ namespace DortaRa.RxEx
             if (cmp.Equals(_value, value)) return;
             var old = Value;
             
-            // The new value is stored before WillChange runs. Any other answer from the handler
-            // stops here: the new value is kept, but there are no count changes and no
-            // notification.
-            _value = value;
+            // Any answer from the handler other than WillChange stops here: the old value is kept,
+            // and there are no count changes and no notification.
             if (ChangeHandler != null && ChangeHandler(this, old, value, PropChange.WillChange) != PropChange.WillChange)
                 return;
+            _value = value;
 
             // The prop holds one count on its current value. The new value is retained before the
             // old one is released.

@@ -30,10 +30,10 @@ namespace DortaRa.RxEx
         public T Let( out T value )                          { return value = Value; }
         public T Swap( T newValue )                          { var old = Value; Value = newValue; return old; }
 
-        public RxProp( T initial )                           { _value = initial; }
+        public RxProp( T initial )                           { _value = initial; (initial as RcObject)?.Retain(); }
         public RxProp()                                      { }
         public RxProp( PropChangeHandler onChanging )        { ChangeHandler = onChanging;  }
-        public RxProp(T val, PropChangeHandler handler)=> (_value, ChangeHandler) = (val, handler);
+        public RxProp(T val, PropChangeHandler handler) : this( val ) { ChangeHandler = handler; }
 
 
         public void OnNext( T value )
@@ -45,12 +45,12 @@ namespace DortaRa.RxEx
             
             var old = Value;
 
-            _value = value;
-
-            // The handler sees the old and new values. Any answer but WillChange skips the retain,
-            // the release and all notifications.
+            // The handler sees the old and new values. Any answer but WillChange blocks the change:
+            // the old value stays, with no retain, release or notification.
             if( ChangeHandler != null && ChangeHandler( this, old, value, PropChange.WillChange ) != PropChange.WillChange )
                 return;
+
+            _value = value;
                 
             (value as RcObject)?.Retain();
             (old as RcObject)?.Release();
