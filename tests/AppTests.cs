@@ -85,7 +85,10 @@ namespace DortaRa.Tests
 		[Fact]
 		public void TheModelPlaysTheSelectedSchemeOnKeyDown()
 		{
-			Environment.SetEnvironmentVariable("HOME", NewHome());
+			var home = NewHome();
+			Directory.CreateDirectory(Path.Combine(home, "Library", "Preferences"));
+			File.WriteAllText(Path.Combine(home, "Library", "Preferences", "com.dortara.osx.Tickeys.defaults"), "selectedScheme\t5\n");
+			Environment.SetEnvironmentVariable("HOME", home);
 			var mark = Mark();
 			new TickeysMac.TickeysModel().OnKeyDown(0, true);
 			System.Threading.Thread.Sleep(400);

@@ -63,13 +63,17 @@ namespace DortaRa.TickeysMac
 
 
 
+		NSTimer sysPrefPolling;
+
 		[Action ("showAxPrefPage:")]
 		void showAxPrefPage(NSObject sender){
 			IOHelper.ShowAxPrefPage ();
 			var willQuit = new System.Diagnostics.Stopwatch ();
-			// Polls every 0.2 s. While System Preferences is running the stopwatch stays reset;
-			// once it has been closed for more than 2 s, the app relaunches.
-			NSTimer.CreateRepeatingScheduledTimer (0.2, aa => {
+			// Polls every 0.2 s, in place of the polling of an earlier click. While System
+			// Preferences is running the stopwatch stays reset; once it has been closed for more
+			// than 2 s, the app relaunches.
+			sysPrefPolling?.Invalidate ();
+			sysPrefPolling = NSTimer.CreateRepeatingScheduledTimer (0.2, aa => {
 				if(NSRunningApplication.GetRunningApplications(IOHelper.SysPrefBundleId).Length >= 1){
 					willQuit.Reset ();
 					return;

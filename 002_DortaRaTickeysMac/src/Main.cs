@@ -172,10 +172,10 @@ namespace DortaRa.TickeysMac
 				var rawCode = (ushort)_e2.Event.GetIntegerValueField(CGEventField.kCGKeyboardEventKeycode);
 				Sound s = null;
 
-				// Skip simulated keys when not wanted (a nonzero source state ID means a
-				// synthesized event), modifiers when not wanted, and every key while the HID tap
-				// is live with a callback.
-				if(!model.HandleSimulatedKeys.Value && _e2.Event.GetIntegerValueField(CGEventField.kCGEventSourceStateID) != 0 ||
+				// Skip simulated keys when not wanted (a source state ID other than 1, the HID
+				// system state of hardware events, means a synthesized event), modifiers when not
+				// wanted, and every key while the HID tap is live with a callback.
+				if(!model.HandleSimulatedKeys.Value && _e2.Event.GetIntegerValueField(CGEventField.kCGEventSourceStateID) != 1 ||
 					!model.HandleModifierKeys.Value && CGKeyCode.IsModifierKey(rawCode) ||
 					hidTap.Enabled && hidTap.HasCallback())
 					return; //is simulated keypress or hidTap is supported for this kc
@@ -235,13 +235,13 @@ namespace DortaRa.TickeysMac
 				this.bindActiveApp (app);
 			});
 
-			// Runs every 200 ms; with auto pitch off it returns before re-enabling the taps.
+			// Runs every 200 ms; it re-enables the taps, and with auto pitch off does nothing more.
 			NSTimer.CreateRepeatingScheduledTimer (TimeSpan.FromMilliseconds (200), delegate(NSTimer obj) {
-				if (!model.EnableAutoPitch.Value) return;
-				
 				//dunno why, tap.Enabled will become false after a few hours
 				sessionTap.Enabled = true;
 				hidTap.Enabled = true;
+
+				if (!model.EnableAutoPitch.Value) return;
 
 				if (activeApp?.Value == null) {
 					return;
@@ -387,7 +387,7 @@ namespace DortaRa.TickeysMac
 				}
 			}
 			catch (Exception e) {
-				AppKit.NSAlert.WithMessage ("Error", "OK", null, null, string.Format ("Error occured while saving prefs to {0}.\n Exception: {1}", prefsPath, e.ToString ()));
+				AppKit.NSAlert.WithMessage ("Error", "OK", null, null, string.Format ("Error occured while saving prefs to {0}.\n Exception: {1}", prefsPath, e.ToString ())).RunModal ();
 			}
 		}
 
@@ -452,16 +452,18 @@ namespace DortaRa.TickeysMac
 		[Action("selectScheme:")]
 		void selectScheme(NSButton sender)
 		{
-			// Waits one 200 ms tick, then looks up the scheme whose display name matches the
-			// clicked button's title; First throws if none matches.
+			// Waits one 200 ms tick, then, back on the main thread, looks up the scheme whose
+			// display name matches the clicked button's title; none matching changes nothing.
 			Observable.Interval (TimeSpan.FromMilliseconds (200))
 				.Take (1)
+				.ObserveOn (System.Threading.SynchronizationContext.Current)
 				.Select (_ =>
 				{
 					Func<string, Scheme, bool> f = (name, s) => s.display_name == (string)sender.Title;
 
-					return Scheme.sNames.First (n => f (n, Scheme.Get (n)));
+					return Scheme.sNames.FirstOrDefault (n => f (n, Scheme.Get (n)));
 				})
+				.Where (newSound => newSound != null)
 				.Subscribe (newSound => {
 					this.model.Scheme.Value = newSound;
 				});
@@ -478,7 +480,7 @@ namespace DortaRa.TickeysMac
         {
             // While auto pitch holds the sound below zero and the slider value drops, this raises
             // pitch 2 cents at a time until it reaches zero.
-            while (Sound.PitchCent < 0 && v < pitch.FloatValue)
+            while (Sound.PitchCent < 0 && v < model.Pitch.Value)
             {
                 Sound.PitchCent += 2;
             }

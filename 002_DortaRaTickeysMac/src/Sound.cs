@@ -136,12 +136,8 @@ namespace DortaRa.TickeysMac
 
 		public void Dispose()
 		{
-			// Deletes every source in the shared static queue, which leaves all other Sound
-			// instances without sources.
-			foreach (var id in srcQueue)
-			{
-				AL.DeleteSource((int)id);
-			}
+			// Deletes only the source this sound holds; the queued ones stay for the other sounds.
+			AL.DeleteSource((int)src);
 
 			AL.DeleteBuffer((int)Data);
 			IsDisposed = true;

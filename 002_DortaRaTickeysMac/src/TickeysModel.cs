@@ -89,9 +89,9 @@ namespace DortaRa.TickeysMac
 			})).ToList ();
 
 			// OnSchemeSelected runs for every value, including the restored one, so the chosen
-			// scheme is loaded and its index is written back before use. The index is not
-			// range-checked against Schemes.
-			selectedScheme = NSUserDefaults.StandardUserDefaults.ToRxProp<int> ("selectedScheme", () => 0).Select (OnSchemeSelected, i => i);
+			// scheme is loaded and its index is written back before use. An index past the end of
+			// Schemes (a saved scheme or sound since deleted) falls back to the first scheme.
+			selectedScheme = NSUserDefaults.StandardUserDefaults.ToRxProp<int> ("selectedScheme", () => 0).Select (OnSchemeSelected, i => i < Schemes.Count ? i : 0);
 			SelectedScheme = selectedScheme.ToProperty ();
 
 			Gain.Subscribe (OnGainChanged);
@@ -122,6 +122,7 @@ namespace DortaRa.TickeysMac
 
 
 		void OnSchemeSelected(int i){
+			if (i >= Schemes.Count) i = 0;
 			Schemes [i].LoadIfNeeded ();
 			NSUserDefaults.StandardUserDefaults.SetInt (i, "selectedScheme");
 		}

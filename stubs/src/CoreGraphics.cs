@@ -20,7 +20,7 @@ namespace CoreGraphics
 		readonly long _keyCode, _sourceStateId;
 		public uint Type { get; }
 		public ulong Flags { get; }
-		/// <summary>Field 9 is the key code, field 45 the source state ID (0 for hardware).</summary>
+		/// <summary>Field 9 is the key code, field 45 the source state ID (1, the HID system state, for hardware).</summary>
 		public long GetIntegerValueField(int field) => field == 9 ? _keyCode : field == 45 ? _sourceStateId : 0;
 	}
 
@@ -52,10 +52,13 @@ namespace CoreGraphics
 		public static bool CGEventTapIsEnabled(CGEventTapRef tap) => tap.Enabled;
 		public static void CFMachPortInvalidate(CGEventTapRef tap) => Taps.Remove(tap);
 
-		/// <summary>A hardware event goes to HID taps, then Session taps; a simulated one to Session taps only.</summary>
+		/// <summary>
+		/// A hardware event goes to HID taps, then Session taps; a simulated one, from a private
+		/// source (state ID -1), to Session taps only.
+		/// </summary>
 		internal static void Post(uint type, ulong flags, long keyCode, bool simulated)
 		{
-			var e = new CGEventRef(type, flags, keyCode, simulated ? 1 : 0);
+			var e = new CGEventRef(type, flags, keyCode, simulated ? -1 : 1);
 			foreach (var location in simulated ? new uint[] { 1 } : new uint[] { 0, 1 })
 				foreach (var tap in Taps.ToArray())
 					if (tap.Location == location && tap.Enabled && (tap.Mask & (1UL << (int)type)) != 0)

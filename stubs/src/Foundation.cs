@@ -123,7 +123,7 @@ namespace Foundation
 		{
 			var timer = new NSTimer();
 			var loop = Host.Loop;
-			timer._timer = new Timer(_ => loop.Post(__ => { if (loop.Running) action(timer); }, null), null, interval, repeats ? interval : Timeout.InfiniteTimeSpan);
+			timer._timer = new Timer(_ => loop.Post(__ => { if (loop.Running && timer._timer != null) action(timer); }, null), null, interval, repeats ? interval : Timeout.InfiniteTimeSpan);
 			loop.Timers.Add(timer._timer);
 			return timer;
 		}
@@ -131,5 +131,6 @@ namespace Foundation
 		public static NSTimer CreateScheduledTimer(TimeSpan interval, Action<NSTimer> action) => Start(interval, false, action);
 		public static NSTimer CreateRepeatingScheduledTimer(TimeSpan interval, Action<NSTimer> action) => Start(interval, true, action);
 		public static NSTimer CreateRepeatingScheduledTimer(double seconds, Action<NSTimer> action) => Start(TimeSpan.FromSeconds(seconds), true, action);
+		public void Invalidate() { _timer?.Dispose(); _timer = null; }
 	}
 }
