@@ -123,6 +123,7 @@ namespace DortaRa.Tests
 			source.ReplaceRange(1, new[] { 8, 9 });
 			source.RemoveAt(0);
 			source.InsertRange(1, new[] { 7 });
+			source.ReplaceRange(source.Count - 1, new[] { 1, 2 });
 			Assert.Equal(source.E, mirror.E);
 			Assert.Equal(source.E.Select(i => i.ToString()), mapped.E);
 			source.ReplaceAll(new[] { 6 });

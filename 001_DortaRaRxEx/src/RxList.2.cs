@@ -380,11 +380,12 @@ namespace DortaRa.RxEx
             var inrange = ListPool<T>.Shared.Rent(collection is System.Collections.ICollection c ? c.Count : -1);
             try
             {
+                var before = list.Count;
                 list.ReplaceRange(index, collection, ref inrange);
-                // The items now occupying the range, one for each entry in inrange, become the new
-                // items of the Replace.
+                // The items now occupying the range, one for each entry in inrange, and those
+                // appended past the end become the new items of the Replace.
                 var outrange = ListPool<T>.Shared.Rent(inrange.Count);
-                for (var i = index; i < inrange.Count + index; i++)
+                for (var i = index; i < inrange.Count + list.Count - before + index; i++)
                     outrange.Add(list[i]);
                 OnNext(ListChange<T>.Replace(this, index, inrange, outrange));
             }

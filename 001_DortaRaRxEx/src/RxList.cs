@@ -327,11 +327,12 @@ namespace DortaRa.RxEx
 			var old = ListPool<T>.Shared.Rent( (newItems as ICollection)?.Count ?? -1 );
 			try
 			{
+				var before = list.Count;
 				list.ReplaceRange( index, newItems, ref old );
 				var newValues = ListPool<T>.Shared.Rent( old.Count );
-				// Reads back as many items as old holds, starting at index, to form the new
-				// values.
-				for( int cnt = old.Count + index, i = index; i < cnt; i++ ) newValues.Add( list[i] );
+				// Reads back as many items as old holds, starting at index, and those appended past
+				// the end, to form the new values.
+				for( int cnt = old.Count + list.Count - before + index, i = index; i < cnt; i++ ) newValues.Add( list[i] );
 
 				OnNext( ListChange<T>.Replace( this, index, old, newValues ) );
 			}
