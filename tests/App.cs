@@ -23,7 +23,7 @@ namespace DortaRa.Tests
 			setenv("ALSOFT_CONF", Path.Combine(AppContext.BaseDirectory, "stubs", "alsoft.conf"), 1);
 			Directory.SetCurrentDirectory(dir);
 			Wav = Path.Combine(dir, "tickeys.wav");
-			System.Reflection.Assembly.Load("DortaRaTickeysMac");
+			System.Reflection.Assembly.Load("DortaRa.TickeysMac");
 		}
 
 		public static string NewHome() => Directory.CreateTempSubdirectory("tickeys-home").FullName;
