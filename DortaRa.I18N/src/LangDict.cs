@@ -113,9 +113,9 @@ namespace DortaRa.I18N
 			var keysToTypes = new Dictionary<string, List<Type>>();
 			// Starts with every loaded key; keys declared by marked types are struck off, so what
 			// remains has no declaring type and is printed under "redundant keys".
-			var missingKeys = new HashSet<string>(_dict.Keys);
+			var redundantKeys = new HashSet<string>(_dict.Keys);
 			// Collects declared keys with no loaded translation; printed under "missing keys".
-			var retundantKeys = new Dictionary<Type, List<string>>();
+			var missingKeys = new Dictionary<Type, List<string>>();
 
 			foreach (var t in types)
 			{
@@ -130,12 +130,12 @@ namespace DortaRa.I18N
 					keysToTypes.GetOrAddNew(key)?.Add(t);
 
 					// A key found here is removed from the set, so a later type declaring the same
-					// key lands in retundantKeys even if a translation exists; conflicts are
+					// key lands in missingKeys even if a translation exists; conflicts are
 					// reported separately.
-					if(missingKeys.Contains(key))
-						missingKeys.Remove(key);
+					if(redundantKeys.Contains(key))
+						redundantKeys.Remove(key);
 					else
-						retundantKeys.GetOrAddNew(t).Add(key);
+						missingKeys.GetOrAddNew(t).Add(key);
 				}
 			}
 
@@ -153,10 +153,10 @@ namespace DortaRa.I18N
 			}
 
 
-			if (retundantKeys.Count > 0)
+			if (missingKeys.Count > 0)
 			{
 				Console.Error.WriteLine("LangDict.Validate: missing keys:");
-				foreach(var (t, keys) in retundantKeys)
+				foreach(var (t, keys) in missingKeys)
 				{
 					Console.Error.WriteLine($"  {t}:");
 					foreach (var k in keys)
@@ -166,8 +166,8 @@ namespace DortaRa.I18N
 			}
 			
 			
-			if(missingKeys.Count > 0)
-				Console.Error.WriteLine($"LangDict.Validate: redundant keys:\n  " + string.Join("\n  ", missingKeys.Select(k => $"\"{k}\"")) + "\n");
+			if(redundantKeys.Count > 0)
+				Console.Error.WriteLine($"LangDict.Validate: redundant keys:\n  " + string.Join("\n  ", redundantKeys.Select(k => $"\"{k}\"")) + "\n");
 
 		}
 	}

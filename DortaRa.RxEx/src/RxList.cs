@@ -332,7 +332,7 @@ namespace DortaRa.RxEx
 				var newValues = ListPool<T>.Shared.Rent( old.Count );
 				// Reads back as many items as old holds, starting at index, and those appended past
 				// the end, to form the new values.
-				for( int cnt = old.Count + list.Count - before + index, i = index; i < cnt; i++ ) newValues.Add( list[i] );
+				for( int end = old.Count + list.Count - before + index, i = index; i < end; i++ ) newValues.Add( list[i] );
 
 				OnNext( ListChange<T>.Replace( this, index, old, newValues ) );
 			}

@@ -39,8 +39,8 @@ namespace DortaRa.TickeysMac
 			src.Where (granted => granted && NSApplication.SharedApplication.ActivationPolicy == NSApplicationActivationPolicy.Regular)
 			   .Subscribe (_ => {
 					if (WindowController == null) {
-						var docStb = NSStoryboard.FromName ("Main", NSBundle.MainBundle);
-						WindowController = docStb.InstantiateControllerWithIdentifier ("MainWindow") as NSWindowController;
+						var storyboard = NSStoryboard.FromName ("Main", NSBundle.MainBundle);
+						WindowController = storyboard.InstantiateControllerWithIdentifier ("MainWindow") as NSWindowController;
 
 						WindowController.ShowWindow (this);
 						BecomeKeyWindow ();
@@ -73,7 +73,7 @@ namespace DortaRa.TickeysMac
 			// Preferences is running the stopwatch stays reset; once it has been closed for more
 			// than 2 s, the app relaunches.
 			sysPrefPolling?.Invalidate ();
-			sysPrefPolling = NSTimer.CreateRepeatingScheduledTimer (0.2, aa => {
+			sysPrefPolling = NSTimer.CreateRepeatingScheduledTimer (0.2, timer => {
 				if(NSRunningApplication.GetRunningApplications(IOHelper.SysPrefBundleId).Length >= 1){
 					willQuit.Reset ();
 					return;

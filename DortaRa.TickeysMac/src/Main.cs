@@ -99,7 +99,7 @@ namespace DortaRa.TickeysMac
 
 			if (activeApp?.Value != null) {
 				itemExclude.Title = String.Format (lang [model.WhiteList.Contains (activeApp.Value.BundleIdentifier) ? "excludeApp" : "includeApp"], 
-					qoute (activeApp.Value.LocalizedName ?? "Unknown App"));
+					quote (activeApp.Value.LocalizedName ?? "Unknown App"));
 			}
 		}
 
@@ -147,8 +147,8 @@ namespace DortaRa.TickeysMac
 			activeApp = new RxProp<NSRunningApplication> ();
 
 			hidTap = CGEventTap.Create (CGEventTapLocation.HID, CGEventTapOptions.Default, new CGEventType[] { CGEventType.FlagsChanged, CGEventType.KeyDown, CGEventType.KeyUp, });
-			hidTap.Tapped += (o, _e) => {
-				var e = _e.Event;
+			hidTap.Tapped += (o, args) => {
+				var e = args.Event;
 
 				var s = Sound.FromSysKeyCode ((int)e.GetIntegerValueField(CGEventField.kCGKeyboardEventKeycode));
 				
@@ -167,15 +167,15 @@ namespace DortaRa.TickeysMac
 				SessionTap 用来处理app开始前的声音播放， hidTap start后 sessionTap会stop，防止重复播放声音
 			*/ 
 			sessionTap = CGEventTap.Create (CGEventTapLocation.Session, CGEventTapOptions.Default, new CGEventType[] { CGEventType.KeyDown, CGEventType.KeyUp, CGEventType.FlagsChanged });
-			sessionTap.Tapped += (o, _e2) => {
-				var keyIsDown = _e2.Event.Type == CGEventType.KeyDown;
-				var rawCode = (ushort)_e2.Event.GetIntegerValueField(CGEventField.kCGKeyboardEventKeycode);
+			sessionTap.Tapped += (o, args) => {
+				var keyIsDown = args.Event.Type == CGEventType.KeyDown;
+				var rawCode = (ushort)args.Event.GetIntegerValueField(CGEventField.kCGKeyboardEventKeycode);
 				Sound s = null;
 
 				// Skip simulated keys when not wanted (a source state ID other than 1, the HID
 				// system state of hardware events, means a synthesized event), modifiers when not
 				// wanted, and every key while the HID tap is live with a callback.
-				if(!model.HandleSimulatedKeys.Value && _e2.Event.GetIntegerValueField(CGEventField.kCGEventSourceStateID) != 1 ||
+				if(!model.HandleSimulatedKeys.Value && args.Event.GetIntegerValueField(CGEventField.kCGEventSourceStateID) != 1 ||
 					!model.HandleModifierKeys.Value && CGKeyCode.IsModifierKey(rawCode) ||
 					hidTap.Enabled && hidTap.HasCallback())
 					return; //is simulated keypress or hidTap is supported for this kc
@@ -209,7 +209,7 @@ namespace DortaRa.TickeysMac
 				}
 
 				// Keys pressed with Command held stay silent, so shortcuts make no sound.
-				if (s != null && !_e2.Event.Flags.HasFlag(CGEventFlags.Command)){
+				if (s != null && !args.Event.Flags.HasFlag(CGEventFlags.Command)){
 					MacExceptions.SafeInvoke(() =>
 					{
 						s?.RePlay();
@@ -315,7 +315,7 @@ namespace DortaRa.TickeysMac
 		}
 
 
-		static string qoute (string s) => $"“{s}”";
+		static string quote (string s) => $"“{s}”";
 
 		/// <summary>
 		/// Loads every built-in scheme's sounds, so choosing one plays at once.
@@ -334,26 +334,26 @@ namespace DortaRa.TickeysMac
 		{
 			// Candidate languages come from the bundle's .json resource names with the extension
 			// removed; with none found the invariant culture is used.
-			var tmp = CultureInfo.CurrentCulture.GetSupportedLangs(
+			var langs = CultureInfo.CurrentCulture.GetSupportedLangs(
 				NSBundle.MainBundle
 					.PathsForResources("json")
 					.Select(n => Regex.Replace(Path.GetFileName(n), @"(?i)(.*)\.json", "$1"))
 			);
 
-			if (tmp.Count == 0) tmp.Add (new Tuple<CultureInfo, CultureInfo> (CultureInfo.InvariantCulture, CultureInfo.InvariantCulture));
+			if (langs.Count == 0) langs.Add (new Tuple<CultureInfo, CultureInfo> (CultureInfo.InvariantCulture, CultureInfo.InvariantCulture));
 
 			LangDict.Serializer.Error += (o, e) => {
 				//  after a long period of googling and trying and failing many times, i didnt know why it always throws this error
 				// so just ignore it, works like a charm
 			};
-			lang = LangDict.Load (tmp);
+			lang = LangDict.Load (langs);
 		}
 
 		void InitPrefs ()
 		{
 			// Marks a first run only when the settings file is missing, and creates an empty file
 			// and its folder so later saves can open it.
-			Action createIfNotExits = delegate {
+			Action createIfNotExists = delegate {
 				var f = new FileInfo (prefsPath);
 				if (f.Exists) return;
 
@@ -369,14 +369,14 @@ namespace DortaRa.TickeysMac
 			if (appLibDir == null || appLibDir.Length == 0) throw new Exception ("Unexpected Error: Application Support Directory could not be found.");
 
 			appDataPath = appLibDir [0];
-			var bundleName = NSBundle.MainBundle.InfoDictionary ["CFBundleIdentifier"].ToString();
+			var bundleId = NSBundle.MainBundle.InfoDictionary ["CFBundleIdentifier"].ToString();
 			// The settings file sits under Application Support in ".Preferences/<bundle
 			// id>.settings".
-			var partialPath = NSString.FromObject(".Preferences/") + bundleName + ".settings";
+			var partialPath = NSString.FromObject(".Preferences/") + bundleId + ".settings";
 
 			prefsPath = appDataPath.Path + "/" + partialPath;
 
-			createIfNotExits ();
+			createIfNotExists ();
 		}
 
 		void savePrefs ()
@@ -463,9 +463,9 @@ namespace DortaRa.TickeysMac
 
 					return Scheme.sNames.FirstOrDefault (n => f (n, Scheme.Get (n)));
 				})
-				.Where (newSound => newSound != null)
-				.Subscribe (newSound => {
-					this.model.Scheme.Value = newSound;
+				.Where (newScheme => newScheme != null)
+				.Subscribe (newScheme => {
+					this.model.Scheme.Value = newScheme;
 				});
 		}
 

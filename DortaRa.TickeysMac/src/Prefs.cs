@@ -20,7 +20,7 @@ namespace DortaRa.TickeysMac
 		/// <summary>
 		/// Reactive settings; subscribers see each change as it happens.
 		/// </summary>
-		readonly RxProp<bool> _enbaled, _autoStart;
+		readonly RxProp<bool> _enabled, _autoStart;
 		readonly RxProp<float> _gain, _pitch;
 		readonly RxProp<string> _scheme;
 
@@ -35,7 +35,7 @@ namespace DortaRa.TickeysMac
 
 		public Prefs ()
 		{
-			changed(_enbaled = new RxProp<bool>()); changed(_autoStart = new RxProp<bool>());
+			changed(_enabled = new RxProp<bool>()); changed(_autoStart = new RxProp<bool>());
 			changed(_gain = new RxProp<float>()); changed(_pitch = new RxProp<float>());
 			changed(_scheme = new RxProp<string>());
 			changed(_handleSimulatedKeys = new RxProp<bool>()); changed(_handleModifierKeys = new RxProp<bool>());
@@ -48,7 +48,7 @@ namespace DortaRa.TickeysMac
 		/// </summary>
 		void changed<T>(IObservable<T> setting) => setting.Skip(1).Subscribe(_ => Save?.Invoke());
 
-		public RxProp<bool> Enabled => _enbaled;
+		public RxProp<bool> Enabled => _enabled;
 		public RxProp<bool> AutoStart => _autoStart;
 		public RxProp<float> Gain => _gain;
 		public RxProp<float> Pitch => _pitch;
@@ -68,7 +68,7 @@ namespace DortaRa.TickeysMac
         /// </summary>
         public void ResetDefault()
 		{
-			this._enbaled.Value = true;
+			this._enabled.Value = true;
 			this._autoStart.Value = false;
 			this._gain.Value = 0.25f;
 			this._pitch.Value = 0;

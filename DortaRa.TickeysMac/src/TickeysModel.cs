@@ -67,8 +67,8 @@ namespace DortaRa.TickeysMac
 			schemes.RemoveAll (s => !Directory.Exists (s.RootDir));
 			sounds.RemoveAll (s =>  !File.Exists (s.Path));
 
-			var isFirstLoad = NSUserDefaults.StandardUserDefaults.BoolForKey ("firstLaunched");
-			if (!isFirstLoad) {
+			var launchedBefore = NSUserDefaults.StandardUserDefaults.BoolForKey ("firstLaunched");
+			if (!launchedBefore) {
 				NSUserDefaults.StandardUserDefaults.SetBool (true, "firstLaunched");
 			}
 
