@@ -127,7 +127,7 @@ namespace DortaRa.I18N
 
 				foreach (var key in keys)
 				{
-					keysToTypes.GetOrAddNew(key)?.Add(t);
+					keysToTypes.GetOrAddNew(key).Add(t);
 
 					// A key found here is removed from the set, so a later type declaring the same
 					// key lands in missingKeys even if a translation exists; conflicts are

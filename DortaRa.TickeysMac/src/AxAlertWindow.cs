@@ -68,7 +68,7 @@ namespace DortaRa.TickeysMac
 		[Action ("showAxPrefPage:")]
 		void showAxPrefPage(NSObject sender){
 			IOHelper.ShowAxPrefPage ();
-			var willQuit = new System.Diagnostics.Stopwatch ();
+			var willQuit = new Stopwatch ();
 			// Polls every 0.2 s, in place of the polling of an earlier click. While System
 			// Preferences is running the stopwatch stays reset; once it has been closed for more
 			// than 2 s, the app relaunches.
@@ -79,7 +79,7 @@ namespace DortaRa.TickeysMac
 					return;
 				}
 
-				if (willQuit.IsRunning == false)
+				if (!willQuit.IsRunning)
 					willQuit.Start ();
 				else if (willQuit.Elapsed.TotalSeconds > 2) {
 					IOHelper.Relaunch ();

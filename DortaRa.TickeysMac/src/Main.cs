@@ -154,7 +154,7 @@ namespace DortaRa.TickeysMac
 				
 				var shouldReplay = false;
 				if (s != null){
-					s?.RePlay ();
+					s.RePlay ();
 					shouldReplay = true;
 				}
 				
@@ -212,7 +212,7 @@ namespace DortaRa.TickeysMac
 				if (s != null && !args.Event.Flags.HasFlag(CGEventFlags.Command)){
 					MacExceptions.SafeInvoke(() =>
 					{
-						s?.RePlay();
+						s.RePlay();
 					});
 				}
 
@@ -295,7 +295,7 @@ namespace DortaRa.TickeysMac
 
 					if (whited) return true;
 
-					return excluded ? false : true;
+					return !excluded;
 				})
 			.Subscribe(nv => {
 				Debug.WriteLine("Active changed: " + nv);
@@ -372,7 +372,7 @@ namespace DortaRa.TickeysMac
 			var bundleId = NSBundle.MainBundle.InfoDictionary ["CFBundleIdentifier"].ToString();
 			// The settings file sits under Application Support in ".Preferences/<bundle
 			// id>.settings".
-			var partialPath = NSString.FromObject(".Preferences/") + bundleId + ".settings";
+			var partialPath = ".Preferences/" + bundleId + ".settings";
 
 			prefsPath = appDataPath.Path + "/" + partialPath;
 
@@ -387,7 +387,7 @@ namespace DortaRa.TickeysMac
 				}
 			}
 			catch (Exception e) {
-				AppKit.NSAlert.WithMessage ("Error", "OK", null, null, string.Format ("Error occured while saving prefs to {0}.\n Exception: {1}", prefsPath, e.ToString ())).RunModal ();
+				NSAlert.WithMessage ("Error", "OK", null, null, string.Format ("Error occured while saving prefs to {0}.\n Exception: {1}", prefsPath, e.ToString ())).RunModal ();
 			}
 		}
 
@@ -420,7 +420,7 @@ namespace DortaRa.TickeysMac
 		{
 			prop.Subscribe (v => btn.State = v ? NSCellStateValue.On : NSCellStateValue.Off);
 			btn.Activated += (o, e) => {
-				prop.Value = btn.State == NSCellStateValue.On ? true : false;
+				prop.Value = btn.State == NSCellStateValue.On;
 			};
 		}
 
@@ -457,12 +457,7 @@ namespace DortaRa.TickeysMac
 			Observable.Interval (TimeSpan.FromMilliseconds (200))
 				.Take (1)
 				.ObserveOn (System.Threading.SynchronizationContext.Current)
-				.Select (_ =>
-				{
-					Func<string, Scheme, bool> f = (name, s) => s.display_name == (string)sender.Title;
-
-					return Scheme.sNames.FirstOrDefault (n => f (n, Scheme.Get (n)));
-				})
+				.Select (_ => Scheme.sNames.FirstOrDefault (n => Scheme.Get (n).display_name == sender.Title))
 				.Where (newScheme => newScheme != null)
 				.Subscribe (newScheme => {
 					this.model.Scheme.Value = newScheme;

@@ -33,7 +33,6 @@ namespace Foundation
 	{
 		readonly string _value;
 		public NSString(string value) => _value = value;
-		public static NSString FromObject(object value) => new NSString(value.ToString()!);
 		public override string ToString() => _value;
 	}
 
